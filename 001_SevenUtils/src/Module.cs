@@ -8,10 +8,10 @@ namespace Seven.Utils
 
         public static void Start(string appPath, string arg)
         {
-            // Runs the program from its own folder so relative paths resolve there; arg is not
-            // passed on.
+            // Runs the program from its own folder so relative paths resolve there; arg is
+            // passed on as its arguments.
             string? workDir = Path.GetDirectoryName(appPath);
-            Process.Start(new ProcessStartInfo(appPath) { WorkingDirectory = workDir, CreateNoWindow = true, UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(appPath, arg) { WorkingDirectory = workDir, CreateNoWindow = true, UseShellExecute = false });
            
         }
     }

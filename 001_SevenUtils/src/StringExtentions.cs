@@ -3,8 +3,8 @@ namespace Seven.Utils
     public static class StringExtentions
     {
         public static string FirstWord(this string s) {
-            // Text without a space makes IndexOf return -1, and Substring then throws.
-            return s.Substring(0, s.IndexOf(" "));
+            // Text without a space is one word: the whole text comes back.
+            return s.Split(' ')[0];
         }
         public static string SecondWords(this string s)
         {

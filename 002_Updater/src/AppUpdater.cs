@@ -100,6 +100,7 @@ namespace Updater
                 while (isCantRestart || isCantRestartService) {
                     Thread.Sleep(10000); // wait 10 seconds and try again
                 }
+                Directory.CreateDirectory(ApplicationFolderPath);
                 Directory.Move(DownloadFolderPath, pathApp);
                 return true;
             };
@@ -167,7 +168,7 @@ namespace Updater
                             var hash = ByteArrayToString(sha.ComputeHash(stream));
                             stream.Close();
                             if (hashtableKeys[line].ToString() == hash) {
-                                File.Copy(pathFileOld, destinationPath);
+                                File.Copy(pathFileOld, destinationPath, true);
                                 continue;
                             }
                         }

@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using Updater;
+using Xunit;
+
+public class UpdaterTests
+{
+    static readonly string Stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SConsole.exe");
+    // Mono's ApplicationData follows XDG_CONFIG_HOME: set before AppUpdater reads it. Mono may
+    // initialize AppUpdater when it compiles a method that names it, so only properties do.
+    static UpdaterTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Server.NewFolder());
+    static string Application => AppUpdater.ApplicationFolderPath;
+    static string App5 => Path.Combine(Application, "5");
+
+    public UpdaterTests()
+    {
+        if (Directory.Exists(Application)) Directory.Delete(Application, true);
+    }
+
+    // Version v with the stand-in and a data file in a subfolder; the sums hold the stand-in's.
+    static Server Serve(int v)
+    {
+        var server = new Server();
+        var exe = File.ReadAllBytes(Stub);
+        server.Files["version.txt"] = Encoding.ASCII.GetBytes(v + "\n");
+        server.Files[$"{v}/list.txt"] = Encoding.ASCII.GetBytes("SConsole.exe\nsub\\data.txt\n");
+        server.Files[$"{v}/SHA256SUMS.txt"] = Encoding.ASCII.GetBytes(AppUpdater.ByteArrayToString(SHA256.Create().ComputeHash(exe)) + " SConsole.exe\n");
+        server.Files[$"{v}/SConsole.exe"] = exe;
+        server.Files[$"{v}/sub/data.txt"] = Encoding.ASCII.GetBytes("data");
+        return server;
+    }
+
+    static string Started(string app) => Server.ReadWhenWritten(Path.Combine(app, "started.txt"));
+
+    [Fact]
+    public void ProcessUpdateInstallsNewerVersionAndStartsIt()
+    {
+        using var server = Serve(5);
+        new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
+        Assert.Equal("data", File.ReadAllText(Path.Combine(App5, "sub", "data.txt")));
+        Assert.Equal("-r=new", Started(App5));
+    }
+
+    [Fact]
+    public void NotNewerOrFailingServersInstallNothingAndTheNextUrlIsTried()
+    {
+        using var same = Serve(4);
+        new AppUpdater(new[] { same.Url }, 4).ProcessUpdate(exit: false);
+        Assert.False(Directory.Exists(Path.Combine(Application, "4")));
+
+        using var broken = Serve(5);
+        broken.Files.Remove("5/sub/data.txt");
+        var dead = $"http://127.0.0.1:{Server.FreePort()}/";
+        new AppUpdater(new[] { dead, broken.Url }, 4).ProcessUpdate(exit: false);
+        Assert.False(Directory.Exists(App5));
+
+        using var good = Serve(5);
+        new AppUpdater(new[] { dead, broken.Url, good.Url }, 4).ProcessUpdate(exit: false);
+        Assert.Equal("-r=new", Started(App5));
+    }
+
+    [Fact]
+    public void FileMatchingTheOneBesideUpdaterIsCopiedNotDownloaded()
+    {
+        using var server = Serve(5);
+        server.Files.Remove("5/SConsole.exe");
+        new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
+        Assert.Equal(File.ReadAllBytes(Stub), File.ReadAllBytes(Path.Combine(App5, "SConsole.exe")));
+    }
+
+    [Fact]
+    public void InstalledVersionStartsAsItIsUnlessReinstalled()
+    {
+        Directory.CreateDirectory(App5);
+        File.Copy(Stub, Path.Combine(App5, "SConsole.exe"));
+        using var server = Serve(5);
+        new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
+        Assert.Equal("-r=new", Started(App5));
+        Assert.False(Directory.Exists(Path.Combine(App5, "sub")));
+
+        new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false, isReinstall: true);
+        Assert.False(File.Exists(Path.Combine(App5, "started.txt")));
+        Assert.True(File.Exists(Path.Combine(App5, "sub", "data.txt")));
+    }
+
+    [Fact]
+    public void StartAppStartsTheVersionWithNewFlag()
+    {
+        Directory.CreateDirectory(App5);
+        File.Copy(Stub, Path.Combine(App5, "SConsole.exe"));
+        AppUpdater.StartApp(5);
+        Assert.Equal("-r=new", Started(App5));
+    }
+
+    [Fact]
+    public void ExampleInstallsStartsAndEndsByItself()
+    {
+        using var server = Serve(5);
+        var config = Server.NewFolder();
+        var start = new ProcessStartInfo("mono", $"UpdaterExample.exe 4 {server.Url}") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
+        using var example = Process.Start(start);
+        Assert.True(example.WaitForExit(30000));
+        Assert.Equal(0, example.ExitCode);
+        Assert.Equal("-r=new", Started(Path.Combine(config, "Seven", "Application", "5")));
+    }
+}
