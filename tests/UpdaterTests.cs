@@ -76,13 +76,14 @@ public class UpdaterTests
     {
         Directory.CreateDirectory(App5);
         File.Copy(Stub, Path.Combine(App5, "SConsole.exe"));
+        File.WriteAllText(Path.Combine(App5, "old.txt"), "");
         using var server = Serve(5);
         new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
         Assert.Equal("-r=new", Started(App5));
         Assert.False(Directory.Exists(Path.Combine(App5, "sub")));
 
         new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false, isReinstall: true);
-        Assert.False(File.Exists(Path.Combine(App5, "started.txt")));
+        Assert.False(File.Exists(Path.Combine(App5, "old.txt")));
         Assert.True(File.Exists(Path.Combine(App5, "sub", "data.txt")));
     }
 
