@@ -33,6 +33,12 @@ public class UpdaterTests
         return server;
     }
 
+    static void InstallStandIn()
+    {
+        Directory.CreateDirectory(App5);
+        File.Copy(Stub, Path.Combine(App5, "SConsole.exe"));
+    }
+
     static string Started(string app) => Server.ReadWhenWritten(Path.Combine(app, "started.txt"));
 
     [Fact]
@@ -74,8 +80,7 @@ public class UpdaterTests
     [Fact]
     public void InstalledVersionStartsAsItIsUnlessReinstalled()
     {
-        Directory.CreateDirectory(App5);
-        File.Copy(Stub, Path.Combine(App5, "SConsole.exe"));
+        InstallStandIn();
         File.WriteAllText(Path.Combine(App5, "old.txt"), "");
         using var server = Serve(5);
         new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
@@ -90,8 +95,7 @@ public class UpdaterTests
     [Fact]
     public void StartAppStartsTheVersionWithNewFlag()
     {
-        Directory.CreateDirectory(App5);
-        File.Copy(Stub, Path.Combine(App5, "SConsole.exe"));
+        InstallStandIn();
         AppUpdater.StartApp(5);
         Assert.Equal("-r=new", Started(App5));
     }
