@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Updater;
 using Xunit;
 
@@ -20,18 +23,21 @@ public class UpdaterTests
         if (Directory.Exists(Application)) Directory.Delete(Application, true);
     }
 
-    // Version v with the stand-in and a data file in a subfolder; the sums hold the stand-in's.
+    // Version v with the stand-in and a data file in a subfolder, and the sums of both.
     static Server Serve(int v)
     {
         var server = new Server();
         var exe = File.ReadAllBytes(Stub);
+        var data = Encoding.ASCII.GetBytes("data");
         server.Files["version.txt"] = Encoding.ASCII.GetBytes(v + "\n");
         server.Files[$"{v}/list.txt"] = Encoding.ASCII.GetBytes("SConsole.exe\nsub\\data.txt\n");
-        server.Files[$"{v}/SHA256SUMS.txt"] = Encoding.ASCII.GetBytes(AppUpdater.ByteArrayToString(SHA256.Create().ComputeHash(exe)) + " SConsole.exe\n");
+        server.Files[$"{v}/SHA256SUMS.txt"] = Encoding.ASCII.GetBytes($"{Sum(exe)} SConsole.exe\n{Sum(data)} sub\\data.txt\n");
         server.Files[$"{v}/SConsole.exe"] = exe;
-        server.Files[$"{v}/sub/data.txt"] = Encoding.ASCII.GetBytes("data");
+        server.Files[$"{v}/sub/data.txt"] = data;
         return server;
     }
+
+    static string Sum(byte[] data) => AppUpdater.ByteArrayToString(SHA256.Create().ComputeHash(data));
 
     static void InstallStandIn()
     {
@@ -59,13 +65,16 @@ public class UpdaterTests
 
         using var broken = Serve(5);
         broken.Files.Remove("5/sub/data.txt");
+        using var tampered = Serve(5);
+        tampered.Files["5/sub/data.txt"] = Encoding.ASCII.GetBytes("dat?");
         var dead = $"http://127.0.0.1:{Server.FreePort()}/";
-        new AppUpdater(new[] { dead, broken.Url }, 4).ProcessUpdate(exit: false);
+        new AppUpdater(new[] { dead, broken.Url, tampered.Url }, 4).ProcessUpdate(exit: false);
         Assert.False(Directory.Exists(App5));
 
         using var good = Serve(5);
-        new AppUpdater(new[] { dead, broken.Url, good.Url }, 4).ProcessUpdate(exit: false);
+        new AppUpdater(new[] { dead, broken.Url, tampered.Url, good.Url }, 4).ProcessUpdate(exit: false);
         Assert.Equal("-r=new", Started(App5));
+        Assert.Equal("data", File.ReadAllText(Path.Combine(App5, "sub", "data.txt")));
     }
 
     [Fact]
@@ -73,6 +82,13 @@ public class UpdaterTests
     {
         using var server = Serve(5);
         server.Files.Remove("5/SConsole.exe");
+        new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
+        Assert.Equal(File.ReadAllBytes(Stub), File.ReadAllBytes(Path.Combine(App5, "SConsole.exe")));
+
+        // sha256sum's two spaces, and a blank last line in the sums and the list, read the same.
+        Directory.Delete(App5, true);
+        foreach (var name in new[] { "5/SHA256SUMS.txt", "5/list.txt" })
+            server.Files[name] = Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(server.Files[name]).Replace(" ", "  ") + "\n");
         new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
         Assert.Equal(File.ReadAllBytes(Stub), File.ReadAllBytes(Path.Combine(App5, "SConsole.exe")));
     }
@@ -100,16 +116,32 @@ public class UpdaterTests
         Assert.Equal("-r=new", Started(App5));
     }
 
+    static Process Example(string url, string config)
+    {
+        var start = new ProcessStartInfo("mono", $"UpdaterExample.exe 4 {url}") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
+        return Process.Start(start);
+    }
+
     [Fact]
     public void ExampleInstallsStartsAndEndsByItself()
     {
         using var server = Serve(5);
         var config = Server.NewFolder();
-        var start = new ProcessStartInfo("mono", $"UpdaterExample.exe 4 {server.Url}") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
-        using var example = Process.Start(start);
+        using var example = Example(server.Url, config);
         Assert.True(example.WaitForExit(30000));
         Assert.Equal(0, example.ExitCode);
         Assert.Equal("-r=new", Started(Path.Combine(config, "Seven", "Application", "5")));
+
+        // A check still waiting for its server at 8 s: no second check has started beside it.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var waiting = Example($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/", Server.NewFolder());
+        Thread.Sleep(8000);
+        Assert.True(silent.Pending());
+        silent.AcceptTcpClient().Close();
+        Assert.False(silent.Pending());
+        waiting.Kill();
+        silent.Stop();
     }
 }

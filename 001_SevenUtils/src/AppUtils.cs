@@ -8,7 +8,7 @@ namespace Seven.Utils
         public static void RegisterInStartup(bool isChecked) {
             // Writes or removes this user's "Seven Console" value under the Run key; the path is
             // quoted so a folder name with spaces still starts.
-            RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+            using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
             if (isChecked)
             {
                 registryKey.SetValue("Seven Console", "\"" + Process.GetCurrentProcess().MainModule.FileName + "\"");

@@ -35,17 +35,23 @@ namespace Updater
         }
 
         public void Start() {
+            // No repeat by itself: each pass sets Interval when it ends, which starts the next
+            // one, so passes never overlap.
             timer = new()
             {
-                Interval = 3000
+                Interval = 3000,
+                AutoReset = false
             };
             timer.Elapsed += ProcessUpdate;
             timer.Enabled = true;
         }
 
         public void ProcessUpdate(Object source, System.Timers.ElapsedEventArgs e) {
-            ProcessUpdate(exit: true, isReinstall: false);
-            if(timer != null) timer.Interval = 2 * 60 * 60 * 1000; // 2 hour
+            try {
+                ProcessUpdate(exit: true, isReinstall: false);
+            } finally {
+                if(timer != null) timer.Interval = 2 * 60 * 60 * 1000; // 2 hour
+            }
         }
 
         public void ProcessUpdate(bool exit = true, bool isReinstall = false) {
@@ -137,7 +143,8 @@ namespace Updater
             if (!DownloadWithStatus(BaseUrl + "version.txt", FilenameVersion, 100)) {
                 return false;
             }
-            NewVersionApp = Convert.ToInt16(File.ReadAllText(FilenameVersion));
+            if (!int.TryParse(File.ReadAllText(FilenameVersion), out var version)) return false;
+            NewVersionApp = version;
             File.Delete(FilenameVersion);
             return true;
         }
@@ -149,11 +156,13 @@ namespace Updater
             Hashtable hashtableKeys = new Hashtable();
             if (File.Exists(FilenameFullPath("SHA256SUMS.txt"))) {
                 foreach (var line in File.ReadLines(FilenameFullPath("SHA256SUMS.txt"))) {
-                    var dataLine = line.Split(' ');
+                    var dataLine = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (dataLine.Length < 2) continue;
                     hashtableKeys.Add(dataLine[1], dataLine[0]);
                 }
             }
             foreach (var line in lines) {
+                if (string.IsNullOrWhiteSpace(line)) continue;
                 var destinationPath = Path.Combine(pathApp, line);
                 var directory = Path.GetDirectoryName(destinationPath);
                 if (!Directory.Exists(directory)) {
@@ -177,6 +186,12 @@ namespace Updater
                 bool isDownload = DownloadWithStatus(BaseUrl + NewVersionApp.ToString() + "/" + line.Replace("\\", "/"), destinationPath, 100);
                 if (!isDownload) {
                     return false;
+                }
+                if (hashtableKeys.ContainsKey(line)) {
+                    using (var sha = System.Security.Cryptography.SHA256.Create())
+                    using (var stream = File.OpenRead(destinationPath)) {
+                        if (hashtableKeys[line].ToString() != ByteArrayToString(sha.ComputeHash(stream))) return false;
+                    }
                 }
             }
             return true;
