@@ -45,6 +45,7 @@ public class UpdaterTests
         File.Copy(Stub, Path.Combine(App5, "SConsole.exe"));
     }
 
+    // Waits for the stand-in, so that it writes nothing into a folder that is being deleted.
     static string Started(string app) => Server.ReadWhenWritten(Path.Combine(app, "started.txt"));
 
     [Fact]
@@ -84,6 +85,7 @@ public class UpdaterTests
         server.Files.Remove("5/SConsole.exe");
         new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
         Assert.Equal(File.ReadAllBytes(Stub), File.ReadAllBytes(Path.Combine(App5, "SConsole.exe")));
+        Assert.Equal("-r=new", Started(App5));
 
         // sha256sum's two spaces, and a blank last line in the sums and the list, read the same.
         Directory.Delete(App5, true);
@@ -91,6 +93,7 @@ public class UpdaterTests
             server.Files[name] = Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(server.Files[name]).Replace(" ", "  ") + "\n");
         new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false);
         Assert.Equal(File.ReadAllBytes(Stub), File.ReadAllBytes(Path.Combine(App5, "SConsole.exe")));
+        Assert.Equal("-r=new", Started(App5));
     }
 
     [Fact]
@@ -105,6 +108,7 @@ public class UpdaterTests
 
         new AppUpdater(new[] { server.Url }, 4).ProcessUpdate(exit: false, isReinstall: true);
         Assert.False(File.Exists(Path.Combine(App5, "old.txt")));
+        Assert.Equal("-r=new", Started(App5));
         Assert.True(File.Exists(Path.Combine(App5, "sub", "data.txt")));
     }
 
