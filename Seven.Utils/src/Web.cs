@@ -7,8 +7,8 @@ namespace Seven.Utils
 {
     public static class Web
     {
-        public const System.Net.SecurityProtocolType Tls12 = System.Net.SecurityProtocolType.Tls12;
-        public const System.Security.Authentication.SslProtocols _Tls12 = System.Security.Authentication.SslProtocols.Tls12;
+        public const SecurityProtocolType Tls12 = SecurityProtocolType.Tls12;
+        public const SslProtocols _Tls12 = SslProtocols.Tls12;
 
         public static bool DownloadWithStatus(string uriWhereLoad, string fileNameToSave, int timeout = 100) {
             MyWebClient? client = null; 
@@ -17,7 +17,7 @@ namespace Seven.Utils
                 // Важная проверка защищеного ссл соединения
                 if (uriWhereLoad.IndexOf("https://") == 0)
                 {                    
-                    ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = Tls12;
                 }
                 // Downloads to a .tmp file first, so a failed or timed-out download leaves the old
                 // file in place.
