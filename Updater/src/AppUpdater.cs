@@ -71,7 +71,7 @@ namespace Updater
                     {
                         break;
                     }
-                };
+                }
             }
         }
 
@@ -79,7 +79,7 @@ namespace Updater
             var pathFile = Path.Combine(ApplicationFolderPath, VersionAppNew.ToString(), "SConsole.exe");
             ProcessStartInfo startInfo = new ProcessStartInfo(pathFile)
             {
-                Arguments = $"-r=new"
+                Arguments = "-r=new"
             };
             Process.Start(startInfo);
         }
@@ -98,27 +98,27 @@ namespace Updater
                 Directory.Delete(pathApp, true);
             }
             if (Directory.Exists(pathApp)) return true;
-            var DownloadFolderPath = Path.Combine(DownloadsFolderPath, NewVersionApp.ToString());
-            if (!Directory.Exists(DownloadFolderPath)) {
-                Directory.CreateDirectory(DownloadFolderPath);
+            var downloadFolderPath = Path.Combine(DownloadsFolderPath, NewVersionApp.ToString());
+            if (!Directory.Exists(downloadFolderPath)) {
+                Directory.CreateDirectory(downloadFolderPath);
             }
             if (DownloadList() && DownloadFile("SHA256SUMS.txt") && DownloadByList()) {
                 while (isCantRestart || isCantRestartService) {
                     Thread.Sleep(10000); // wait 10 seconds and try again
                 }
                 Directory.CreateDirectory(ApplicationFolderPath);
-                Directory.Move(DownloadFolderPath, pathApp);
+                Directory.Move(downloadFolderPath, pathApp);
                 return true;
-            };
+            }
             return false;
         }
 
-        private void StartTransfer(string FilePath) {
-            var pathString = Path.Combine(FilePath, "transfer.bat");
+        private void StartTransfer(string folderPath) {
+            var pathString = Path.Combine(folderPath, "transfer.bat");
             try {
                 Process.Start(new ProcessStartInfo(pathString)
                 {
-                    WorkingDirectory = FilePath,
+                    WorkingDirectory = folderPath,
                     CreateNoWindow = true,
                     UseShellExecute = false
                 });
@@ -150,7 +150,7 @@ namespace Updater
         }
 
         public bool DownloadByList() {
-            var pathApp = Path.Combine(DownloadsFolderPath, NewVersionApp.ToString());
+            var downloadFolderPath = Path.Combine(DownloadsFolderPath, NewVersionApp.ToString());
             if (!File.Exists(FilenameList)) return false;
             IEnumerable<string> lines = File.ReadLines(FilenameList);
             Hashtable hashtableKeys = new Hashtable();
@@ -163,7 +163,7 @@ namespace Updater
             }
             foreach (var line in lines) {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                var destinationPath = Path.Combine(pathApp, line);
+                var destinationPath = Path.Combine(downloadFolderPath, line);
                 var directory = Path.GetDirectoryName(destinationPath);
                 if (!Directory.Exists(directory)) {
                     Directory.CreateDirectory(directory);
